@@ -131,10 +131,10 @@ namespace Microsoft.JScript
     {
         public static readonly Constructor<EnumeratorObject> Enumerator = new Constructor<EnumeratorObject>(args => new EnumeratorObject((IEnumerable)args[0]));
 
-        // No arguments is now; else year, month from 0, day, hours and minutes in local time,
-        // values out of range rolling over into the next unit.
+        // No arguments is now; else year (0 to 99 meaning 1900 to 1999), month from 0, day, hours
+        // and minutes in local time, values out of range rolling over into the next unit.
         public static readonly Constructor<DateObject> Date = new Constructor<DateObject>(args => new DateObject(args.Length == 0 ? DateTime.Now
-            : new DateTime((int)Convert.ToNumber(args[0]), 1, 1, 0, 0, 0, DateTimeKind.Local).AddMonths((int)Convert.ToNumber(args[1]))
+            : new DateTime((int)Convert.ToNumber(args[0]) + (Convert.ToNumber(args[0]) < 100 ? 1900 : 0), 1, 1, 0, 0, 0, DateTimeKind.Local).AddMonths((int)Convert.ToNumber(args[1]))
                 .AddDays(Convert.ToNumber(args[2]) - 1).AddHours(Convert.ToNumber(args[3])).AddMinutes(Convert.ToNumber(args[4]))));
 
         public static readonly Constructor<object> ActiveXObject = new Constructor<object>(args => Create((string)args[0]));
@@ -233,12 +233,14 @@ namespace Microsoft.JScript
 
     public enum JSToken { Equal, NotEqual, Minus, GreaterThan }
 
-    // JScript's ==. The compiled code applies the ! of != itself, so the token is not read.
+    // JScript's == (JSToken.Equal) or != (JSToken.NotEqual).
     public class Equality
     {
-        public Equality(int operatorToken) { }
+        private readonly bool notEqual;
 
-        public bool EvaluateEquality(object left, object right) { return JScriptEquals(left, right); }
+        public Equality(int operatorToken) { notEqual = operatorToken == (int)JSToken.NotEqual; }
+
+        public bool EvaluateEquality(object left, object right) { return JScriptEquals(left, right) != notEqual; }
 
         public static bool JScriptEquals(object left, object right)
         {

@@ -44,6 +44,12 @@ public class OfficeScanCheckTests
         Assert.Equal((expected, exitCode), Check(updateLog: log, options: options));
     }
 
+    [Fact]
+    public void NoMatchingUpdateLineMeansOldDefinitions()
+    {
+        Assert.Equal(("CRITICAL: Virus definitions are older than 8 days | infections=0", 2), Check(updateLog: new[] { UpdateLine(0, 3) }));
+    }
+
     [Theory]
     [InlineData("", "WARNING: More than 0 virus infections in last 10 days | infections=1", 1)]
     [InlineData("-t 1", "OK: No problems found | infections=1", 0)]

@@ -130,7 +130,7 @@ public class OfficeScanMonitor : Microsoft.JScript.GlobalScope
         // Mode 1 opens for reading and format 0 reads ASCII. A missing registry value or file
         // throws here, and nothing catches it.
         updateLog = CallMethod(updateLogFile, "openAsTextStream", 1, 0);
-        lastUpdate = 0;
+        lastUpdate = "0";
         searchRe = UpdateLogPattern;
         while (!Microsoft.JScript.Convert.ToBoolean(GetProperty(updateLog, "AtEndOfStream"), true))
         {
@@ -149,7 +149,7 @@ public class OfficeScanMonitor : Microsoft.JScript.GlobalScope
 
         // The update log stamp is read as yyyyMMddHHmm. For "202403051430" the result is year
         // 2024, month 3-1=2 (March, since JScript months start at zero), day 5, 14:30. If no line
-        // matched, lastUpdate stays the number 0 and the substr calls run on it.
+        // matched, lastUpdate stays "0", a date in 1899, so the definitions count as out of date.
         lastUpdateDate = Microsoft.JScript.GlobalObject.Date.CreateInstance(new object[]
         {
             CallMethod(lastUpdate, "substr", 0, 4),

@@ -122,7 +122,7 @@ public class VirusScanCheck : GlobalScope {
         try {
             EnumeratorObject services = Microsoft.JScript.GlobalObject.Enumerator.CreateInstance(new Object[] {servItems});
             tmService = CallMethod(services, "item");
-            if (! stateCheck.EvaluateEquality(GetProperty(tmService, "State"), ("Running"))) {
+            if (stateCheck.EvaluateEquality(GetProperty(tmService, "State"), ("Running"))) {
                 ScriptStream.WriteLine(("CRITICAL: Trend Micro ServerProtect service not running!"));
                 System.Environment.Exit(2);
             }
@@ -135,7 +135,7 @@ public class VirusScanCheck : GlobalScope {
         try {
             EnumeratorObject services = Microsoft.JScript.GlobalObject.Enumerator.CreateInstance(new Object[] {servItems});
             tmService = CallMethod(services, "item");
-            if (! stateCheck.EvaluateEquality(GetProperty(tmService, "State"), ("Running"))) {
+            if (stateCheck.EvaluateEquality(GetProperty(tmService, "State"), ("Running"))) {
                 ScriptStream.WriteLine(("CRITICAL: Trend Micro ServerProtect Agent service not running!"));
                 System.Environment.Exit(2);
             }
