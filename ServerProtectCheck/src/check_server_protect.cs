@@ -6,11 +6,11 @@ using Convert = Microsoft.JScript.Convert;
 
 public class Launcher {
     public static void Main(String[] argv) {
-        GlobalScope ls = VsaEngine.CreateEngineAndGetGlobalScope(true, new String[] {"mscorlib, Version=2.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089","System, Version=2.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089"});
-        VirusScanCheck o = new VirusScanCheck(ls);
-        ls.engine.PushScriptObject(o);
-            o.Run();
-        ls.engine.PopScriptObject();
+        GlobalScope globalScope = VsaEngine.CreateEngineAndGetGlobalScope(true, new String[] {"mscorlib, Version=2.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089","System, Version=2.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089"});
+        VirusScanCheck check = new VirusScanCheck(globalScope);
+        globalScope.engine.PushScriptObject(check);
+        check.Run();
+        globalScope.engine.PopScriptObject();
     }
 }
 
@@ -87,11 +87,11 @@ public class VirusScanCheck : GlobalScope {
         Equality stateCheck = new Equality((int) JSToken.NotEqual);
         NumericBinary minus = new NumericBinary((int) JSToken.Minus);
         Relational greaterThan = new Relational((int) JSToken.GreaterThan);
-        if ((Object) PatternUpdateRegex == null) PatternUpdateRegex = (RegExpObject)engine.GetOriginalRegExpConstructor().Construct(("Pattern Update Success: virus pattern"), false, false, false);
-        if ((Object) ScanSummaryRegex == null) ScanSummaryRegex = (RegExpObject)engine.GetOriginalRegExpConstructor().Construct(("Task \\\"SCAN\\\".*\\n.*?(\\d+) files scanned successfully.*\\n.*?(\\d+) files unable.*\\n.*?(\\d+) infected files"), true, false, false);
-        checkTimespan = ((double)7);
-        updateTimespan = ((double)2);
-        virusThreshold = ((double)0);
+        if (PatternUpdateRegex == null) PatternUpdateRegex = (RegExpObject)engine.GetOriginalRegExpConstructor().Construct(("Pattern Update Success: virus pattern"), false, false, false);
+        if (ScanSummaryRegex == null) ScanSummaryRegex = (RegExpObject)engine.GetOriginalRegExpConstructor().Construct(("Task \\\"SCAN\\\".*\\n.*?(\\d+) files scanned successfully.*\\n.*?(\\d+) files unable.*\\n.*?(\\d+) infected files"), true, false, false);
+        checkTimespan = 7.0;
+        updateTimespan = 2.0;
+        virusThreshold = 0.0;
         thresholdCritical = (false);
         Args = System.Environment.GetCommandLineArgs();
         enumArgs = Microsoft.JScript.GlobalObject.Enumerator.CreateInstance(new Object[] {Args});
