@@ -20,7 +20,6 @@ public class OfficeScanMonitor : Microsoft.JScript.GlobalScope
     public static object updateLogFile;
     public static object updateLog;
     public static object lastUpdate;
-    public static object searchRe;
     public static object line;
     public static object res;
     public static object lastUpdateDate;
@@ -131,11 +130,10 @@ public class OfficeScanMonitor : Microsoft.JScript.GlobalScope
         // throws here, and nothing catches it.
         updateLog = CallMethod(updateLogFile, "openAsTextStream", 1, 0);
         lastUpdate = "0";
-        searchRe = UpdateLogPattern;
         while (!Microsoft.JScript.Convert.ToBoolean(GetProperty(updateLog, "AtEndOfStream"), true))
         {
             line = CallMethod(updateLog, "ReadLine");
-            res = CallMethod(line, "match", searchRe);
+            res = CallMethod(line, "match", UpdateLogPattern);
             if (Microsoft.JScript.Convert.ToBoolean(res, true))
             {
                 // This calls res(1) in JScript style, giving the first capture group, the leading
